@@ -7,20 +7,20 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.Serialization.Formatters.Binary;
 
-using Zentevik.PSP.SpeechExec.Shared;
-using Zentevik.PSP.SpeechExec.Core;
-using Zentevik.PSP.SpeechExec.Common;
-using Zentevik.PSP.SpeechExec.DictController;
-using Zentevik.PSP.SpeechExec.Common.SystemSettings;
-using Zentevik.PSP.SpeechExec.Common.Constants;
-using Zentevik.PSP.SpeechExec.Common.Resources;
-using Zentevik.PSP.SpeechExec.Recognition;
-using Zentevik.PSP.SpeechExec.Recognition.Helpers;
-using Zentevik.PSP.SpeechExec.Recognition.Offline.OfflineRecognition;
-using Zentevik.PSP.SpeechExec.Recognition.Offline.Backup;
-using Zentevik.PSP.SpeechExec.Recognition.Offline.Helpers;
+using Zentevik.GALNENIA.SpeechExec.Shared;
+using Zentevik.GALNENIA.SpeechExec.Core;
+using Zentevik.GALNENIA.SpeechExec.Common;
+using Zentevik.GALNENIA.SpeechExec.DictController;
+using Zentevik.GALNENIA.SpeechExec.Common.SystemSettings;
+using Zentevik.GALNENIA.SpeechExec.Common.Constants;
+using Zentevik.GALNENIA.SpeechExec.Common.Resources;
+using Zentevik.GALNENIA.SpeechExec.Recognition;
+using Zentevik.GALNENIA.SpeechExec.Recognition.Helpers;
+using Zentevik.GALNENIA.SpeechExec.Recognition.Offline.OfflineRecognition;
+using Zentevik.GALNENIA.SpeechExec.Recognition.Offline.Backup;
+using Zentevik.GALNENIA.SpeechExec.Recognition.Offline.Helpers;
 using SpExec.Common.Profiles;
-using Zentevik.PSP.SpeechExec.Common.Utility;
+using Zentevik.GALNENIA.SpeechExec.Common.Utility;
 using System.Threading.Tasks;
 using SEEDNSSrServerImpl.Dragon;
 using System.Threading;
@@ -33,11 +33,11 @@ using SEEDNSSrServerImpl.Mail;
 using SEEDNSSrServerImpl.PropertyHandling;
 using SEEDNSSrServerImpl.Helpers;
 using SEEDNSSrServerImpl.Telemetry;
-using Zentevik.PSP.SpeechExec.Recognition.Dragon;
-using Zentevik.PSP.SpeechExec.Recognition.Offline.Interfaces;
-using Zentevik.PSP.SpeechExec.Common.Enums;
+using Zentevik.GALNENIA.SpeechExec.Recognition.Dragon;
+using Zentevik.GALNENIA.SpeechExec.Recognition.Offline.Interfaces;
+using Zentevik.GALNENIA.SpeechExec.Common.Enums;
 using SpeechExec.Recognition.Common.Enums;
-using Trace = Zentevik.PSP.SpeechExec.Trace;
+using Trace = Zentevik.GALNENIA.SpeechExec.Trace;
 
 namespace SEEDNSSrServerImpl
 {
@@ -84,7 +84,7 @@ namespace SEEDNSSrServerImpl
             : base(waitLoopTimeMilliseconds)
         {
             _licenseManager =
-                new SEESRServerCommon.Server.Licensing.SRServiceLicenseManager(Zentevik.PSP.SpeechExec.Enterprise.LicenseClient.LicenseClient.LicenseId.SRSAutomatedSrService);
+                new SEESRServerCommon.Server.Licensing.SRServiceLicenseManager(Zentevik.GALNENIA.SpeechExec.Enterprise.LicenseClient.LicenseClient.LicenseId.SRSAutomatedSrService);
         }
 
         protected override void StartService()
@@ -93,7 +93,7 @@ namespace SEEDNSSrServerImpl
 
             try
             {
-                Zentevik.PSP.SpeechExec.Recognition.Dragon.DragonWrapper.DenyCompatibilityModuleReparation = true;
+                Zentevik.GALNENIA.SpeechExec.Recognition.Dragon.DragonWrapper.DenyCompatibilityModuleReparation = true;
             }
             catch (Exception e)
             {
@@ -101,7 +101,7 @@ namespace SEEDNSSrServerImpl
             }
 
             //reset init signal
-            Zentevik.PSP.SpeechExec.Core.ObjectFactory.GetInstance<Zentevik.PSP.SpeechExec.SpeechControl.SpeechControlNoInitSignal>(true);
+            Zentevik.GALNENIA.SpeechExec.Core.ObjectFactory.GetInstance<Zentevik.GALNENIA.SpeechExec.SpeechControl.SpeechControlNoInitSignal>(true);
 
             var preconditionsHelper = new SEESRServerCommon.Server.Helpers.PreconditionsHelper();
             var dragonPreconditions = new DragonPreconditions();
@@ -158,7 +158,7 @@ namespace SEEDNSSrServerImpl
 
                 LogUserSettings();
 
-                AppType.I.SetAppTypeAndRoleForCommon(Zentevik.PSP.SpeechExec.Common.Enums.WorklistAppType.SRService, false,
+                AppType.I.SetAppTypeAndRoleForCommon(Zentevik.GALNENIA.SpeechExec.Common.Enums.WorklistAppType.SRService, false,
                     true);
                 
                 SpeechExecEnvironment.initialize(
@@ -597,18 +597,18 @@ namespace SEEDNSSrServerImpl
                     Trace.LogDebug("Error when deserializing templates");
                     Trace.LogDebug(exc);
                 }
-                var myTemplates = new Zentevik.PSP.SpeechExec.Recognition.Data.DSTemplates();
+                var myTemplates = new Zentevik.GALNENIA.SpeechExec.Recognition.Data.DSTemplates();
                 if (userTemplateBinary.Length > 0)
                 {
                     Trace.LogC("Deserializing templates");
                     using (var ms = new MemoryStream(userTemplateBinary))
                     {
                         BinaryFormatter bf = new BinaryFormatter();
-                        var du = bf.Deserialize(ms) as Zentevik.PSP.SpeechExec.Recognition.Data.DSTemplates;
+                        var du = bf.Deserialize(ms) as Zentevik.GALNENIA.SpeechExec.Recognition.Data.DSTemplates;
 
                         if (du?.SrTemplate?.Rows != null)
                         {
-                            foreach (Zentevik.PSP.SpeechExec.Recognition.Data.DSTemplates.SrTemplateRow oldRow in du.SrTemplate.Rows)
+                            foreach (Zentevik.GALNENIA.SpeechExec.Recognition.Data.DSTemplates.SrTemplateRow oldRow in du.SrTemplate.Rows)
                             {
                                 myTemplates.SrTemplate.Rows.Add(oldRow.ItemArray);
                             }
