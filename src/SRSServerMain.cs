@@ -273,7 +273,7 @@ namespace SEEDNSSrServerImpl
         {
             Trace.LogEnterC("", "", nameof(obtainRestarterExeFilePath));
 
-            string currentExecutingPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string currentExecutingPath = AppDomain.CurrentDomain.BaseDirectory;
             string restarterFolderName = RESTARTER_FOLDER_NAME;
             string restarterExeFileName = RESTARTER_EXECUTABLE_NAME;
 

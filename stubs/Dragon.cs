@@ -150,6 +150,10 @@ namespace Zentevik.GALNENIA.SpeechExec.Recognition.Dragon
                 null, start ? 0 : Timeout.Infinite, 60000);
         }
 
-        public void Stop() => _timer.Dispose();
+        public void Stop()
+        {
+            _timer.Dispose();
+            Trace.Log("Dragon pinger stopped.");
+        }
     }
 }

@@ -21,6 +21,7 @@ namespace SEEDNSSrServerImpl.Tests
     {
         private readonly TextWriter _console = Console.Out;
         private readonly StringWriter _log = new StringWriter();
+        private readonly TextWriter _synchronizedLog;
         public readonly string Root = Path.Combine(Path.GetTempPath(), "srs-" + Guid.NewGuid().ToString("N"));
         public readonly Dictionary<string, string> Settings = new Dictionary<string, string>();
         public readonly List<XElement> Extra = new List<XElement>();
@@ -37,14 +38,32 @@ namespace SEEDNSSrServerImpl.Tests
             Registry.LocalMachine.DeleteSubKeyTree(CommonRegistrySettings.RegistryKeyPath, false);
             SetRegistry("SEERoot", Root);
             Save();
-            Console.SetOut(TextWriter.Synchronized(_log));
+            _synchronizedLog = TextWriter.Synchronized(_log);
+            Console.SetOut(_synchronizedLog);
+        }
+
+        public static TestEnvironment WithEngine()
+        {
+            var env = new TestEnvironment();
+            env.SetRegistry("DragonProduct", "Professional");
+            env.SetRegistry("DragonVersion", "15.6");
+            return env;
         }
 
         public const string PropertyConfigurationFile = "DictationProperties/PSP.SpeechExec.DictationPropConfiguration.xml";
 
         public string InputFolder => Path.Combine(Root, "input");
 
-        public string Log => _log.ToString();
+        public string Log
+        {
+            get
+            {
+                lock (_synchronizedLog)
+                {
+                    return _log.ToString();
+                }
+            }
+        }
 
         public void SetRegistry(string name, object value)
         {

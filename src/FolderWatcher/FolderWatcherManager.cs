@@ -45,7 +45,7 @@ namespace SEEDNSSrServerImpl.FolderWatcher
 
             _externalRecognitionListSource = new ExternalRecognitionListSource(_srServerFolderManager);
 
-            _externalRecognitionListCoordinator = new ExternalRecognitionListCoordinator(_externalRecognitionListSource, _queueManagerController, null);
+            _externalRecognitionListCoordinator = new ExternalRecognitionListCoordinator(_externalRecognitionListSource, _queueManagerController, StartQueue);
             
             _externalRecognitionListSource.SetDictationSourcePath(_watchedFolderPath, _watchedSubfolderLevels);
         }

@@ -1,5 +1,7 @@
-// Plain stand-in of the service restarter program: it reports the process id it was asked to restart.
+// Plain stand-in of the service restarter program: it reports the process id it was asked to restart, on standard
+// output and in SvcRestarter.log in its working folder.
 using System;
+using System.IO;
 
 namespace SvcRestarter
 {
@@ -13,7 +15,9 @@ namespace SvcRestarter
                 Console.Error.WriteLine("usage: SvcRestarter -p <process id>");
                 return 2;
             }
-            Console.WriteLine($"SvcRestarter: restart of the service process {pid} requested.");
+            string report = $"SvcRestarter: restart of the service process {pid} requested.";
+            Console.WriteLine(report);
+            File.AppendAllText("SvcRestarter.log", report + Environment.NewLine);
             return 0;
         }
     }
