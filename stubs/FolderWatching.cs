@@ -47,7 +47,8 @@ namespace Zentevik.GALNENIA.SpeechExec.Recognition.Common
             _folderManager = folderManager;
         }
 
-        public event Action<string> DictationFound;
+        /// <summary>Raised with each dictation's audio path, and whether it was there when watching began.</summary>
+        public event Action<string, bool> DictationFound;
 
         /// <summary>Watches the folder from now on; an empty path stops watching.</summary>
         public void SetDictationSourcePath(string path, FileSystemWatcherSubfolderHierarchyLevelsEnum subfolderLevels)
@@ -62,16 +63,16 @@ namespace Zentevik.GALNENIA.SpeechExec.Recognition.Common
             _depth = (int)subfolderLevels;
             var searchOption = _depth > 0 ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
             _watcher = new FileSystemWatcher(_rootPath, "*.dff") { IncludeSubdirectories = _depth > 0 };
-            _watcher.Created += (sender, e) => Report(e.FullPath);
-            _watcher.Renamed += (sender, e) => Report(e.FullPath);
+            _watcher.Created += (sender, e) => Report(e.FullPath, false);
+            _watcher.Renamed += (sender, e) => Report(e.FullPath, false);
             _watcher.EnableRaisingEvents = true;
             foreach (var file in Directory.EnumerateFiles(_rootPath, "*.dff", searchOption))
             {
-                Report(file);
+                Report(file, true);
             }
         }
 
-        private void Report(string propertyFilePath)
+        private void Report(string propertyFilePath, bool existing)
         {
             string folder = Path.GetDirectoryName(Path.GetFullPath(propertyFilePath));
             int depth = folder.Substring(_rootPath.Length).Split(new[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries).Length;
@@ -80,20 +81,26 @@ namespace Zentevik.GALNENIA.SpeechExec.Recognition.Common
             if (audioPath != null)
             {
                 Trace.Log($"Dictation found: {audioPath}");
-                DictationFound?.Invoke(audioPath);
+                DictationFound?.Invoke(audioPath, existing);
             }
         }
     }
 
     public class ExternalRecognitionListCoordinator
     {
-        /// <summary>Hands each dictation that the source finds to the queue, then calls dictationsAdded.</summary>
+        /// <summary>
+        /// Hands each dictation that the source finds to the queue, then calls dictationsAdded for a new one; those that
+        /// were there already wait for the service's loop to start the queue, once all its handlers are attached.
+        /// </summary>
         public ExternalRecognitionListCoordinator(ExternalRecognitionListSource source, ISRQueueManagerController queueManagerController, Action dictationsAdded)
         {
-            source.DictationFound += path =>
+            source.DictationFound += (path, existing) =>
             {
                 queueManagerController.AddDictation(path);
-                dictationsAdded?.Invoke();
+                if (!existing)
+                {
+                    dictationsAdded?.Invoke();
+                }
             };
         }
     }

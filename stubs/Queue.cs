@@ -211,6 +211,15 @@ namespace Zentevik.GALNENIA.SpeechExec.Recognition.Offline.OfflineRecognition
 
         private void Run()
         {
+            try
+            {
+                // The service's loop starts the queue without pinging the engine first.
+                SingletonManager.DragonWrapper.InitializeEngine();
+            }
+            catch (Exception e)
+            {
+                Trace.LogError(e);
+            }
             while (!_stopRequested)
             {
                 lock (_pending)

@@ -107,6 +107,7 @@ namespace SEESRServerCommon.Server.Settings
 
         public bool Read()
         {
+            lock (CommonRegistrySettings.RegistryLock)
             using (var key = Registry.LocalMachine.OpenSubKey(CommonRegistrySettings.RegistryKeyPath))
             {
                 AdminEmails = key?.GetValue("AdminEmails") as string;

@@ -23,8 +23,12 @@ namespace Zentevik.GALNENIA.SpeechExec.Common.SystemSettings
         /// <summary>Root of the configuration folders; the program's folder when the registry names none.</summary>
         public string SEERoot => GetRegValue(Registry.LocalMachine, "SEERoot") as string ?? AppDomain.CurrentDomain.BaseDirectory;
 
+        /// <summary>Mono's registry loses values when threads use it at once: each use takes this lock.</summary>
+        public static readonly object RegistryLock = new object();
+
         public object GetRegValue(RegistryKey root, string name)
         {
+            lock (RegistryLock)
             using (var key = root.OpenSubKey(RegistryKeyPath))
             {
                 return key?.GetValue(name);

@@ -122,7 +122,7 @@ namespace SEEDNSSrServerImpl.Tests
                 var queue = service.Field<QueueManager>("m_Q");
                 queue.ValidateSrServerTestEmailDictation += args => release.WaitOne(30000);
                 env.AddDictation("busy", 800);
-                Assert.True(TestEnvironment.WaitUntil(() => queue.IsQueueRunning));
+                Assert.True(TestEnvironment.WaitUntil(() => queue.CurrentItemRecognitionInfo != null));
 
                 var stopwatch = Stopwatch.StartNew();
                 service.Server.Stop();

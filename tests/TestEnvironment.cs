@@ -35,7 +35,7 @@ namespace SEEDNSSrServerImpl.Tests
             Settings["SR_QueueForEnterpriseFolder"] = InputFolder;
             Settings["Enterprise_LicenseServerName"] = "localhost";
             Settings["Enterprise_LicenseServerPort"] = "27000";
-            Registry.LocalMachine.DeleteSubKeyTree(CommonRegistrySettings.RegistryKeyPath, false);
+            ClearRegistry();
             SetRegistry("SEERoot", Root);
             Save();
             _synchronizedLog = TextWriter.Synchronized(_log);
@@ -67,9 +67,18 @@ namespace SEEDNSSrServerImpl.Tests
 
         public void SetRegistry(string name, object value)
         {
+            lock (CommonRegistrySettings.RegistryLock)
             using (var key = Registry.LocalMachine.CreateSubKey(CommonRegistrySettings.RegistryKeyPath))
             {
                 key.SetValue(name, value);
+            }
+        }
+
+        private static void ClearRegistry()
+        {
+            lock (CommonRegistrySettings.RegistryLock)
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(CommonRegistrySettings.RegistryKeyPath, false);
             }
         }
 
@@ -127,7 +136,7 @@ namespace SEEDNSSrServerImpl.Tests
         public void Dispose()
         {
             Console.SetOut(_console);
-            Registry.LocalMachine.DeleteSubKeyTree(CommonRegistrySettings.RegistryKeyPath, false);
+            ClearRegistry();
             Directory.Delete(Root, true);
         }
     }
