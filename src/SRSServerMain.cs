@@ -313,6 +313,7 @@ namespace SEEDNSSrServerImpl
                 {
                     Trace.LogErrorC(e, nameof(initiateServiceRestart));
                 }
+                process?.Dispose();
 
                 Trace.LogC("-----------------------------------------------", nameof(initiateServiceRestart));
                 Trace.LogC("Successfully started: " + "_restarterExeFullFileSpec" + ": " + restarterExeFullFileSpec, nameof(initiateServiceRestart));
@@ -603,7 +604,7 @@ namespace SEEDNSSrServerImpl
                     Trace.LogC("Deserializing templates");
                     using (var ms = new MemoryStream(userTemplateBinary))
                     {
-                        BinaryFormatter bf = new BinaryFormatter();
+                        BinaryFormatter bf = new BinaryFormatter { Binder = new TemplatesSerializationBinder() };
                         var du = bf.Deserialize(ms) as Zentevik.GALNENIA.SpeechExec.Recognition.Data.DSTemplates;
 
                         if (du?.SrTemplate?.Rows != null)
@@ -620,6 +621,26 @@ namespace SEEDNSSrServerImpl
             catch (Exception e)
             {
                 Trace.LogError(e);
+            }
+        }
+
+        /// <summary>
+        /// Lets the binary formatter create only the template data set and the values that a data set writes with it.
+        /// </summary>
+        private sealed class TemplatesSerializationBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            private static readonly Type[] AllowedTypes =
+            {
+                typeof(Zentevik.GALNENIA.SpeechExec.Recognition.Data.DSTemplates),
+                typeof(System.Data.SerializationFormat),
+                typeof(System.Data.SchemaSerializationMode),
+                typeof(Version)
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                return AllowedTypes.FirstOrDefault(t => t.FullName == typeName)
+                    ?? throw new System.Runtime.Serialization.SerializationException($"The type '{typeName}' is not allowed in the user templates.");
             }
         }
 
@@ -976,6 +997,11 @@ namespace SEEDNSSrServerImpl
                             }
                         };
                         m_Q.QueueStopped += _stopped;
+                        // The queue may have stopped before the handler was attached.
+                        if (!m_Q.IsQueueRunning)
+                        {
+                            _stopReceived = true;
+                        }
 
                         var progress = DateTime.Now;
 

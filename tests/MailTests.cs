@@ -116,6 +116,37 @@ namespace SEEDNSSrServerImpl.Tests
             }
         }
 
+        private sealed class ItemsBuilder : IEmailItemBuilder
+        {
+            private readonly EmailItem[] _items;
+
+            public ItemsBuilder(params EmailItem[] items) => _items = items;
+
+            public System.Collections.Generic.IEnumerable<EmailItem> BuildEmails() => _items;
+        }
+
+        [Fact]
+        public void MailManagerGoesOnPastAFailingItemAndATestMailWithoutProfile()
+        {
+            using (var env = new TestEnvironment())
+            using (var smtp = Smtp(env))
+            using (var stop = new CancellationTokenSource())
+            {
+                var manager = StartMailManager(stop.Token, 0);
+                var mail = new EmailItem { To = "admin@localhost", Subject = "s", Body = "b" };
+                manager.EnqueueMail(new ItemsBuilder(mail, null, mail));
+                Assert.True(TestEnvironment.WaitUntil(() => smtp.ReceivedEmailCount == 2));
+
+                env.Extra.Clear();
+                env.Save();
+                manager.SendTestEmail();
+                Assert.True(TestEnvironment.WaitUntil(() => env.Log.Contains("Cannot send test email")));
+                manager.EnqueueMail(new ItemsBuilder(mail));
+                Assert.True(TestEnvironment.WaitUntil(() => smtp.ReceivedEmailCount == 3));
+                stop.Cancel();
+            }
+        }
+
         [Fact]
         public void LicenceErrorIsMailedUntilTheHandlerIsDeinitialized()
         {

@@ -88,6 +88,36 @@ namespace SEEDNSSrServerImpl.Tests
                     Assert.Contains("Error when deserializing templates", env.Log);
                     Assert.Empty(TemplateManager.I.Templates.Rows);
                 }
+                using (var stream = new MemoryStream())
+                {
+                    new BinaryFormatter().Serialize(stream, new OtherThanTemplates());
+                    env.Settings["Rules_UserTemplates"] = Convert.ToBase64String(stream.ToArray());
+                }
+                env.Save();
+                using (new RunningService())
+                {
+                    Assert.Equal(0, OtherThanTemplates.Created);
+                    Assert.Empty(TemplateManager.I.Templates.Rows);
+                }
+            }
+        }
+
+        [Serializable]
+        private sealed class OtherThanTemplates : System.Runtime.Serialization.ISerializable
+        {
+            public static int Created;
+
+            public OtherThanTemplates()
+            {
+            }
+
+            private OtherThanTemplates(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            {
+                Created++;
+            }
+
+            public void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            {
             }
         }
 

@@ -69,15 +69,17 @@ namespace SEEDNSSrServerImpl.Mail
         {
             try
             {
-                if (LoadProfile())
+                // A profile of its own, so that the send loop's profile stays as it is.
+                var profile = _deliveryHelper.LoadSmtpProfile();
+                if (profile != null)
                 {
                     var testEmails = _testEmailItemBuilder.BuildEmails();
                     if (testEmails != null)
                     {
                         // Select is deferred, so ToSmtpMail runs while ConnectAndSendMultiple
                         // enumerates, and its errors are caught below.
-                        var messages = testEmails.Select(e => e.ToSmtpMail(_profile));
-                        _profile.ConnectAndSendMultiple(messages);
+                        var messages = testEmails.Select(e => e.ToSmtpMail(profile));
+                        profile.ConnectAndSendMultiple(messages);
                     }
                 }
                 else
@@ -117,8 +119,16 @@ namespace SEEDNSSrServerImpl.Mail
                         // taken off the queue and then left out.
                         while ((messages.Count < EmailSendBatchSize) && _emailQueue.TryDequeue(out emailItem))
                         {
-                            SmtpMail msg = emailItem.ToSmtpMail(_profile);
-                            messages.Add(msg);
+                            // An item that cannot be converted is dropped alone; the others go out.
+                            try
+                            {
+                                SmtpMail msg = emailItem.ToSmtpMail(_profile);
+                                messages.Add(msg);
+                            }
+                            catch (Exception ex)
+                            {
+                                Trace.LogError(ex.Message, null);
+                            }
                         }
                         if (messages.Count > 0)
                         {
