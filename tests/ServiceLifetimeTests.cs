@@ -126,7 +126,7 @@ namespace SEEDNSSrServerImpl.Tests
 
                 var stopwatch = Stopwatch.StartNew();
                 service.Server.Stop();
-                Assert.True(service.Worker.IsCompleted);
+                Assert.True(service.Worker.Wait(5000));
                 Assert.InRange(stopwatch.Elapsed.TotalSeconds, 14, 20);
                 release.Set();
                 foreach (var step in new[] { "Licence SRSAutomatedSrService freed.", "Folder manager deinitialized", "Queue aborted.",

@@ -116,8 +116,21 @@ namespace SEEDNSSrServerImpl.Tests
 
         private static XElement Property(string id, string value) => new XElement("Property", new XAttribute("id", id), value);
 
-        public static Dictionary<string, string> Properties(string audioPath) =>
-            XElement.Load(Path.ChangeExtension(audioPath, ".dff")).Elements("Property").ToDictionary(e => (string)e.Attribute("id"), e => e.Value);
+        /// <summary>The dictation's properties, read again while the service is rewriting the file.</summary>
+        public static Dictionary<string, string> Properties(string audioPath)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    return XElement.Load(Path.ChangeExtension(audioPath, ".dff")).Elements("Property").ToDictionary(e => (string)e.Attribute("id"), e => e.Value);
+                }
+                catch (System.Xml.XmlException) when (attempt < 20)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+        }
 
         public static bool WaitUntil(Func<bool> condition, int seconds = 20)
         {
