@@ -75,7 +75,7 @@ namespace SEEDNSSrServerImpl
         LicenseErrorHandler _licenseErrorHandler = null;
         MailManager _mailManager = null;
         private SEESRServerCommon.Server.Helpers.DeliveryHelper _deliveryHelper = null;
-        DictationPropertyUpdater _dictPropUdpater = null;
+        DictationPropertyUpdater _dictPropUpdater = null;
         TelemetrySender _telemetrySender = null;
         private SEESRServerCommon.Server.Licensing.SRServiceLicenseManager _licenseManager = null;
         DragonProfileCloser _dragonProfileCloser = null;
@@ -698,8 +698,8 @@ namespace SEEDNSSrServerImpl
         {
             Trace.LogEnter(CLASS_NAME, "Start");
 
-            _dictPropUdpater = new DictationPropertyUpdater(m_Q);
-            _dictPropUdpater.Initialize();
+            _dictPropUpdater = new DictationPropertyUpdater(m_Q);
+            _dictPropUpdater.Initialize();
         }
 
         private void InitializeTelemetrySender()
@@ -927,7 +927,7 @@ namespace SEEDNSSrServerImpl
             
             DeinitializeCustomComponents(
                 _recognitionResultCleanupManager, _recognitionResultBackupManager,
-                _licenseErrorHandler, _dictPropUdpater, _telemetrySender);
+                _licenseErrorHandler, _dictPropUpdater, _telemetrySender);
             
             try
             {
