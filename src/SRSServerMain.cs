@@ -105,9 +105,9 @@ namespace SEEDNSSrServerImpl
 
             var preconditionsHelper = new SEESRServerCommon.Server.Helpers.PreconditionsHelper();
             var dragonPreconditions = new DragonPreconditions();
-            var legitimatePreconditionsFunctions =
+            var blockingPreconditionsFunctions =
                 dragonPreconditions.GetBlockingPreconditionFunctions(_licenseManager);
-            if (!preconditionsHelper.CheckBlockingPreconditions(new SEESRServerCommon.Logging.EventLogger(), legitimatePreconditionsFunctions))
+            if (!preconditionsHelper.CheckBlockingPreconditions(new SEESRServerCommon.Logging.EventLogger(), blockingPreconditionsFunctions))
             {
                 freeLicenseSafe();
                 m_isWorkerThreadStopped.Set();
@@ -292,7 +292,7 @@ namespace SEEDNSSrServerImpl
             Trace.LogEnterC("", "", nameof(initiateServiceRestart));
 
             int pid = Process.GetCurrentProcess().Id;
-            var _psi = new ProcessStartInfo
+            var startInfo = new ProcessStartInfo
             {
                 FileName = restarterExeFullFileSpec,
                 WorkingDirectory = Path.GetDirectoryName(restarterExeFullFileSpec),
@@ -303,7 +303,7 @@ namespace SEEDNSSrServerImpl
             Task invokingTask = Task.Run(() =>
             {
                 Trace.LogC("Calling Process.Start in Task", nameof(initiateServiceRestart));
-                var process = Process.Start(_psi);
+                var process = Process.Start(startInfo);
                 int procID = -1;
                 try
                 {
@@ -403,13 +403,13 @@ namespace SEEDNSSrServerImpl
                         Trace.Log($"Use Dragon custom profile folder path: {useCustom}");
                         Trace.Log($"Dragon custom profile folder path: {path}");
 
-                        var cels = new DragonCustomProfileFolderOptions()
+                        var customProfileFolderOptions = new DragonCustomProfileFolderOptions()
                         {
                             UseCustomDragonProfileFolderPath = useCustom,
                             CustomDragonProfileFolderPath = path
                         };
 
-                        DragonWrapper.SetCustomDragonProfilePathOptions(cels);
+                        DragonWrapper.SetCustomDragonProfilePathOptions(customProfileFolderOptions);
 
                         m_Q.DragonProfileFolderPath = path;
                     }
@@ -605,11 +605,11 @@ namespace SEEDNSSrServerImpl
                     using (var ms = new MemoryStream(userTemplateBinary))
                     {
                         BinaryFormatter bf = new BinaryFormatter { Binder = new TemplatesSerializationBinder() };
-                        var du = bf.Deserialize(ms) as Zentevik.GALNENIA.SpeechExec.Recognition.Data.DSTemplates;
+                        var storedTemplates = bf.Deserialize(ms) as Zentevik.GALNENIA.SpeechExec.Recognition.Data.DSTemplates;
 
-                        if (du?.SrTemplate?.Rows != null)
+                        if (storedTemplates?.SrTemplate?.Rows != null)
                         {
-                            foreach (Zentevik.GALNENIA.SpeechExec.Recognition.Data.DSTemplates.SrTemplateRow oldRow in du.SrTemplate.Rows)
+                            foreach (Zentevik.GALNENIA.SpeechExec.Recognition.Data.DSTemplates.SrTemplateRow oldRow in storedTemplates.SrTemplate.Rows)
                             {
                                 myTemplates.SrTemplate.Rows.Add(oldRow.ItemArray);
                             }
@@ -688,10 +688,10 @@ namespace SEEDNSSrServerImpl
             Trace.LogEnter(CLASS_NAME, "InitializeRecognitionResultManagers");
 
             // Initialize components for backup-and-cleanup processes.
-            var instance =
+            var managers =
                 RecognitionResultManagerFactory.CreateAndInitRecognitionResultMangers(m_Q);
-            _recognitionResultBackupManager = instance.BackupManager;
-            _recognitionResultCleanupManager = instance.CleanupManager;
+            _recognitionResultBackupManager = managers.BackupManager;
+            _recognitionResultCleanupManager = managers.CleanupManager;
         }
 
         private void InitializeDictationPropertyUpdater()
@@ -977,30 +977,30 @@ namespace SEEDNSSrServerImpl
                 {
                     Trace.LogCBegin(nameof(WaitIfQueueIsRunning));
                     
-                    Action _stopped = null;
+                    Action stoppedHandler = null;
 
                     var sw = Stopwatch.StartNew();
                     try
                     {
-                        var _stopReceived = false;
-                        _stopped = () =>
+                        var stopReceived = false;
+                        stoppedHandler = () =>
                         {
                             Trace.LogC("m_Q.QueueStopped event received!", nameof(WaitIfQueueIsRunning));
-                            _stopReceived = true;
+                            stopReceived = true;
                             try
                             {
-                                m_Q.QueueStopped -= _stopped;
+                                m_Q.QueueStopped -= stoppedHandler;
                             }
                             catch (Exception exc)
                             {
                                 Trace.LogErrorC(exc, nameof(WaitIfQueueIsRunning));
                             }
                         };
-                        m_Q.QueueStopped += _stopped;
+                        m_Q.QueueStopped += stoppedHandler;
                         // The queue may have stopped before the handler was attached.
                         if (!m_Q.IsQueueRunning)
                         {
-                            _stopReceived = true;
+                            stopReceived = true;
                         }
 
                         var progress = DateTime.Now;
@@ -1025,16 +1025,16 @@ namespace SEEDNSSrServerImpl
                                     m_Q.ConfirmAbortForSRServer();
                                 }
                             }
-                        } while (!_stopReceived);
+                        } while (!stopReceived);
                     }
                     finally
                     {
                         Trace.LogCEnd(nameof(WaitIfQueueIsRunning));
-                        if(_stopped != null && m_Q != null)
+                        if(stoppedHandler != null && m_Q != null)
                         {
                             try
                             {
-                                m_Q.QueueStopped -= _stopped;
+                                m_Q.QueueStopped -= stoppedHandler;
                             }
                             catch (Exception exc)
                             {

@@ -23,17 +23,17 @@ namespace SEEDNSSrServerImpl.FolderWatcher
         FileSystemWatcherSubfolderHierarchyLevelsEnum _watchedSubfolderLevels;
 
 
-        public FolderWatcherManager(string WatchedFolderPath,
-                                    FileSystemWatcherSubfolderHierarchyLevelsEnum WatchedSubfolderLevels,
+        public FolderWatcherManager(string watchedFolderPath,
+                                    FileSystemWatcherSubfolderHierarchyLevelsEnum watchedSubfolderLevels,
                                     DictationPropertyControl dictationPropertyControl,
-                                    ISRQueueManagerController QueueManagerController,
-                                    ISRQueueManagerStatus QueueManagerForStatus)
+                                    ISRQueueManagerController queueManagerController,
+                                    ISRQueueManagerStatus queueManagerStatus)
         {
-            _watchedFolderPath = WatchedFolderPath;
-            _watchedSubfolderLevels = WatchedSubfolderLevels;
+            _watchedFolderPath = watchedFolderPath;
+            _watchedSubfolderLevels = watchedSubfolderLevels;
             _dictationPropertyControl = dictationPropertyControl;
-            _queueManagerController = QueueManagerController;
-            _queueManagerStatus = QueueManagerForStatus;
+            _queueManagerController = queueManagerController;
+            _queueManagerStatus = queueManagerStatus;
         }
 
         public void Initialize()

@@ -179,10 +179,10 @@ namespace SEEDNSSrServerImpl.Helpers
         {
             Trace.LogEnter(nameof(DragonPreconditions), nameof(CheckDictationPropertyDefinitions));
 
-            string[] DictProps = new string[] { "SRServerRecognitionResultCode", "SRServerRecognitionResultText" };
+            string[] dictProps = new string[] { "SRServerRecognitionResultCode", "SRServerRecognitionResultText" };
 
             var commonPreconditionHelper = new CommonPreconditions(null);
-            commonPreconditionHelper.CheckDictationPropertyDefinitions(DictProps, prereqs);
+            commonPreconditionHelper.CheckDictationPropertyDefinitions(dictProps, prereqs);
         }
 
         private void CheckMailRegSettings(List<SRServerPrecondition> prereqs)
