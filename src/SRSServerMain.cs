@@ -274,15 +274,12 @@ namespace SEEDNSSrServerImpl
             Trace.LogEnterC("", "", nameof(obtainRestarterExeFilePath));
 
             string currentExecutingPath = AppDomain.CurrentDomain.BaseDirectory;
-            string restarterFolderName = RESTARTER_FOLDER_NAME;
-            string restarterExeFileName = RESTARTER_EXECUTABLE_NAME;
-
-            string restarterExeFullFileSpec = Path.Combine(Path.Combine(currentExecutingPath, restarterFolderName), restarterExeFileName);
+            string restarterExeFullFileSpec = Path.Combine(Path.Combine(currentExecutingPath, RESTARTER_FOLDER_NAME), RESTARTER_EXECUTABLE_NAME);
 
             Trace.Log($"_restarterExeFullFileSpec: {restarterExeFullFileSpec}");
 
             if (!DirectoryHelper.CommonFastFileExists(restarterExeFullFileSpec))
-                throw new FileNotFoundException($"{restarterExeFileName} file not found", restarterExeFullFileSpec);
+                throw new FileNotFoundException($"{RESTARTER_EXECUTABLE_NAME} file not found", restarterExeFullFileSpec);
 
             return restarterExeFullFileSpec;
         }
@@ -586,8 +583,7 @@ namespace SEEDNSSrServerImpl
                 var userTemplateBinary = new byte[] { };
                 try
                 {
-                    var userTemplatesBase64 = "";
-                    userTemplatesBase64 = UserSettingsController.I.GetStringItem(SettingIDs.Rules_UserTemplates).Value;
+                    var userTemplatesBase64 = UserSettingsController.I.GetStringItem(SettingIDs.Rules_UserTemplates).Value;
                     if (!string.IsNullOrWhiteSpace(userTemplatesBase64))
                     {
                         userTemplateBinary = Convert.FromBase64String(userTemplatesBase64);

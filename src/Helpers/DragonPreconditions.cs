@@ -36,8 +36,6 @@ namespace SEEDNSSrServerImpl.Helpers
 
         public Action<List<SRServerPrecondition>>[] GetNonBlockingPreconditionFunctions()
         {
-            CommonPreconditions commonPreconditionHelper = new CommonPreconditions(null);
-            
             return new Action<List<SRServerPrecondition>>[]
             {
                 CheckEmailProfileValidity,
@@ -160,7 +158,7 @@ namespace SEEDNSSrServerImpl.Helpers
             }
             CommonPreconditions.AddStep(prereqs, rule, PreconditionStatus.Ok, null);
             
-            rule = $"Try to perform a logon to the specified SMTP email server";
+            rule = "Try to perform a logon to the specified SMTP email server";
             EMailProfileBase emailProfile = emailProfiles["SRServer_SMTP"] as EMailProfileBase;
             
             try
